@@ -111,7 +111,7 @@ namespace MelleRex
             _drives.Items.Clear();
             // The root of the Windows system disk is left out of the list, so it is never offered
             // for filling.
-            string sysroot = Path.GetPathRoot(Environment.SystemDirectory);
+            string sysroot = Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar);
             foreach (DriveInfo d in DriveInfo.GetDrives())
             {
                 // Each drive has its own try, so a drive that fails while its size or label is
