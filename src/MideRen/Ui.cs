@@ -58,7 +58,7 @@ namespace MideRen
             {
                 // Tag holds the download address set by CheckUpdate; before that, the fixed page
                 // is opened.
-                Open(upd.Tag == null ? "https://updates.example/apps/" : upd.Tag.ToString());
+                Open(upd.Tag == null ? UpdateBase : upd.Tag.ToString());
             };
             bar.Controls.Add(upd);
             parent.Controls.Add(bar);
@@ -141,6 +141,15 @@ namespace MideRen
             }
         }
 
+        /// <summary>
+        /// The update server's apps folder: the environment variable UPDATE_URL, read each time it
+        /// is used, else the fixed address.
+        /// </summary>
+        static string UpdateBase
+        {
+            get { return Environment.GetEnvironmentVariable("UPDATE_URL") ?? "https://updates.example/apps/"; }
+        }
+
         /* 새 버전 확인 (백그라운드, 실패해도 조용히 넘어감) */
         public static void CheckUpdate(Control owner, LinkLabel link, string appId, string version)
         {
@@ -159,13 +168,13 @@ namespace MideRen
                         // The tick count makes each request address distinct, so caches do not
                         // return an old list.
                         var dict = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(
-                            wc.DownloadString("https://updates.example/apps/versions.json?t=" + DateTime.Now.Ticks));
+                            wc.DownloadString(UpdateBase + "versions.json?t=" + DateTime.Now.Ticks));
                         // An unknown app id or a non-object entry ends the check quietly.
                         if (!dict.ContainsKey(appId)) return;
                         var me = dict[appId] as System.Collections.Generic.Dictionary<string, object>;
                         if (me == null) return;
                         string v = Convert.ToString(me["version"]);
-                        string url = me.ContainsKey("url") ? Convert.ToString(me["url"]) : "https://updates.example/apps/";
+                        string url = me.ContainsKey("url") ? Convert.ToString(me["url"]) : UpdateBase;
                         // Version compares part by part as numbers, so 1.10.0 counts as newer than
                         // 1.9.0. A malformed string throws and is swallowed by the catch below.
                         if (new Version(v) > new Version(version))
