@@ -15,9 +15,9 @@ namespace MelleRex.Tests
     [Collection("Windows")]
     public class WindowTests
     {
-        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
+        const BindingFlags AnyInstanceMember = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
 
-        static T Get<T>(object o, string field) { return (T)o.GetType().GetField(field, Private).GetValue(o); }
+        static T Get<T>(object o, string field) { return (T)o.GetType().GetField(field, AnyInstanceMember).GetValue(o); }
 
         static string TempDir() { return Path.Combine(Path.GetTempPath(), "melle_" + Guid.NewGuid().ToString("N")); }
 
@@ -28,7 +28,7 @@ namespace MelleRex.Tests
             item.GetType().GetField("Root").SetValue(item, "/mnt/usb/");
             item.GetType().GetField("Total").SetValue(item, 300L * Tester.Block);
             item.GetType().GetField("Free").SetValue(item, 250L * Tester.Block);
-            typeof(UsbCheckForm).GetMethod("ShowResult", Private).Invoke(form, new object[] { t, item, full });
+            typeof(UsbCheckForm).GetMethod("ShowResult", AnyInstanceMember).Invoke(form, new object[] { t, item, full });
         }
 
         [Theory]
@@ -70,7 +70,7 @@ namespace MelleRex.Tests
             {
                 form.Show();
                 // As Start does: only Stop is usable while a check runs.
-                typeof(UsbCheckForm).GetMethod("Busy", Private).Invoke(form, new object[] { true });
+                typeof(UsbCheckForm).GetMethod("Busy", AnyInstanceMember).Invoke(form, new object[] { true });
                 var stop = Get<Button>(form, "_stop");
                 var t = new Tester { Dir = TempDir(), Planned = 64L * Tester.Block };
                 t.Cancelled = delegate
