@@ -32,6 +32,8 @@ namespace MelleRex
         /// hence volatile.
         /// </summary>
         private volatile bool _cancel;
+        /// <summary>Set when the window was closed during a check; it closes once the test files are deleted.</summary>
+        private bool _closeWhenDone;
         private readonly ComboBox _drives = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 380 };
         private readonly ComboBox _mode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 330 };
         private readonly Button _go = Ui.Btn("검사 시작", true);
@@ -101,6 +103,11 @@ namespace MelleRex
             _reload.Click += delegate { LoadDrives(); };
             _go.Click += delegate { Start(); };
             _stop.Click += delegate { _cancel = true; };
+            // Closing during a check stops it first, so the worker can still delete its test files.
+            FormClosing += delegate(object s, FormClosingEventArgs e)
+            {
+                if (_stop.Enabled) { _cancel = _closeWhenDone = true; e.Cancel = true; }
+            };
             // Deferred to Shown so the window handle exists before CheckUpdate calls BeginInvoke
             // on it.
             Shown += delegate { LoadDrives(); Ui.CheckUpdate(this, upd, "usbcheck", Version); };
@@ -222,6 +229,7 @@ namespace MelleRex
                 {
                     Busy(false);
                     ShowResult(t, it, full);
+                    if (_closeWhenDone) Close();
                 }));
             });
             th.IsBackground = true;

@@ -89,6 +89,31 @@ namespace MelleRex.Tests
         }
 
         [Fact]
+        public void ClosingTheWindowDuringACheckDeletesTheTestFiles()
+        {
+            string root = TempDir();
+            Directory.CreateDirectory(root);
+            var form = new UsbCheckForm();
+            form.Show();
+            // Lets Shown load the drive list first, so it doesn't clear the drive added below.
+            for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(20); }
+            object item = Activator.CreateInstance(typeof(UsbCheckForm).GetNestedType("Item", BindingFlags.NonPublic), true);
+            item.GetType().GetField("Root").SetValue(item, root);
+            item.GetType().GetField("Free").SetValue(item, 72L * Tester.Block);
+            var drives = Get<ComboBox>(form, "_drives");
+            drives.Items.Add(item);
+            drives.SelectedItem = item;
+            // The speed check asks nothing, so the worker starts at once and is writing when the window closes.
+            Get<ComboBox>(form, "_mode").SelectedIndex = 1;
+            Get<Button>(form, "_go").PerformClick();
+            form.Close();
+            for (int i = 0; i < 200 && !form.IsDisposed; i++) { Application.DoEvents(); Thread.Sleep(50); }
+            Assert.True(form.IsDisposed);
+            Assert.False(Directory.Exists(Path.Combine(root, "다고침검사_지워도됨")));
+            Directory.Delete(root);
+        }
+
+        [Fact]
         public void WindowListsDrivesButNotTheSystemRoot()
         {
             using (var form = new UsbCheckForm())
