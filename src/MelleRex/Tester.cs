@@ -167,7 +167,7 @@ namespace MelleRex
                 catch (IOException)
                 {
                     /* 이 파일의 나머지를 읽지 못함 → 나머지를 깨진 것으로 집계 */
-                    long rest = FileSize - blocks * Block % FileSize;
+                    long rest = Math.Min(FileSize - blocks * Block % FileSize, Written - blocks * Block);
                     Bad += rest; if (FirstBad < 0) FirstBad = blocks * Block;
                     blocks += rest / Block;
                 }
