@@ -21,13 +21,20 @@ namespace MelleRex.Tests
 
         static string TempDir() { return Path.Combine(Path.GetTempPath(), "melle_" + Guid.NewGuid().ToString("N")); }
 
+        /// <summary>A drive-list entry, as LoadDrives makes one.</summary>
+        static object Item(string root, long total, long free)
+        {
+            object item = Activator.CreateInstance(typeof(UsbCheckForm).GetNestedType("Item", BindingFlags.NonPublic), true);
+            item.GetType().GetField("Root").SetValue(item, root);
+            item.GetType().GetField("Total").SetValue(item, total);
+            item.GetType().GetField("Free").SetValue(item, free);
+            return item;
+        }
+
         /// <summary>Shows the result for a drive of 300 MB with 250 MB free, as Start does after a check.</summary>
         static void ShowResult(UsbCheckForm form, Tester t, bool full)
         {
-            object item = Activator.CreateInstance(typeof(UsbCheckForm).GetNestedType("Item", BindingFlags.NonPublic), true);
-            item.GetType().GetField("Root").SetValue(item, "/mnt/usb/");
-            item.GetType().GetField("Total").SetValue(item, 300L * Tester.Block);
-            item.GetType().GetField("Free").SetValue(item, 250L * Tester.Block);
+            object item = Item("/mnt/usb/", 300L * Tester.Block, 250L * Tester.Block);
             typeof(UsbCheckForm).GetMethod("ShowResult", AnyInstanceMember).Invoke(form, new object[] { t, item, full });
         }
 
@@ -97,9 +104,7 @@ namespace MelleRex.Tests
             form.Show();
             // Lets Shown load the drive list first, so it doesn't clear the drive added below.
             for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(20); }
-            object item = Activator.CreateInstance(typeof(UsbCheckForm).GetNestedType("Item", BindingFlags.NonPublic), true);
-            item.GetType().GetField("Root").SetValue(item, root);
-            item.GetType().GetField("Free").SetValue(item, 72L * Tester.Block);
+            object item = Item(root, 72L * Tester.Block, 72L * Tester.Block);
             var drives = Get<ComboBox>(form, "_drives");
             drives.Items.Add(item);
             drives.SelectedItem = item;
