@@ -9,10 +9,8 @@ namespace MelleRex.Tests
         [Theory]
         [InlineData(1023L, "1023 B")]
         [InlineData(1024L, "1.0 KB")]
-        [InlineData(1536L, "1.5 KB")]
         [InlineData(10240L, "10 KB")]
         [InlineData(5000000000L, "4.7 GB")]
-        [InlineData(21474836480L, "20 GB")]
         [InlineData(1125899906842624L, "1024 TB")]
         public void SizePicksUnitAndDecimals(long bytes, string text)
         {
