@@ -41,7 +41,7 @@ namespace MelleRex
             // another position therefore differs from the expected content.
             Buffer.BlockCopy(Magic, 0, b, 0, 8);
             for (int i = 0; i < 8; i++) b[8 + i] = (byte)(index >> (8 * i));
-            ulong seed = (ulong)(index * -7046029254386353131L + 2685821657736338717L);
+            ulong seed = (ulong)index * 0x9E3779B97F4A7C15 + 0x2545F4914F6CDD1D;
             // A zero seed would keep the xorshift steps at zero for the whole block, so it is
             // forced to 1.
             if (seed == 0) seed = 1;
