@@ -113,10 +113,10 @@ namespace MelleRex
 
         public void VerifyPhase()
         {
-            // a holds the bytes read, and b the expected content rebuilt by Fill for the same
+            // actual holds the bytes read, and expected the content rebuilt by Fill for the same
             // index.
-            byte[] a = new byte[Block];
-            byte[] b = new byte[Block];
+            byte[] actual = new byte[Block];
+            byte[] expected = new byte[Block];
             long blocks = 0;
             Stopwatch sw = Stopwatch.StartNew();
             string[] files = Directory.Exists(Dir) ? Directory.GetFiles(Dir, "*.dgt").OrderBy(x => x).ToArray() : new string[0];
@@ -136,19 +136,19 @@ namespace MelleRex
                             // block is full or the file ends.
                             while (r < Block)
                             {
-                                int n = fs.Read(a, r, Block - r);
+                                int n = fs.Read(actual, r, Block - r);
                                 if (n <= 0) break;
                                 r += n;
                             }
                             if (r == 0) break;
-                            Fill(b, blocks);
+                            Fill(expected, blocks);
                             // A short final block counts as bad without being compared.
                             bool ok = (r == Block);
                             if (ok) for (int i = 0; i < Block; i += 8)
                             {
                                 // Compares 8 bytes at a time; any difference marks the whole 1 MB
                                 // block bad.
-                                if (BitConverter.ToUInt64(a, i) != BitConverter.ToUInt64(b, i)) { ok = false; break; }
+                                if (BitConverter.ToUInt64(actual, i) != BitConverter.ToUInt64(expected, i)) { ok = false; break; }
                             }
                             // FirstBad is a byte offset within the written test data, not a
                             // position on the device.
