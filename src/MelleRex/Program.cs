@@ -64,17 +64,17 @@ namespace MelleRex
             top.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             top.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
-            FlowLayoutPanel fl1 = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false };
-            fl1.Controls.AddRange(new Control[] { new Label { Text = "검사할 장치", AutoSize = true, Margin = new Padding(0, 8, 8, 0) }, _drives, _reload });
+            FlowLayoutPanel driveRow = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false };
+            driveRow.Controls.AddRange(new Control[] { new Label { Text = "검사할 장치", AutoSize = true, Margin = new Padding(0, 8, 8, 0) }, _drives, _reload });
 
-            FlowLayoutPanel fl2 = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false, Padding = new Padding(0, 6, 0, 6) };
+            FlowLayoutPanel modeRow = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false, Padding = new Padding(0, 6, 0, 6) };
             _mode.Items.AddRange(new object[] { "전체 검사 (빈 공간 전부 · 가짜 용량 판별)", "속도만 재기 (1GB만 쓰고 읽기)" });
             _mode.SelectedIndex = 0;
-            fl2.Controls.AddRange(new Control[] { new Label { Text = "검사 방법", AutoSize = true, Margin = new Padding(0, 8, 8, 0) }, _mode, _go, _stop });
+            modeRow.Controls.AddRange(new Control[] { new Label { Text = "검사 방법", AutoSize = true, Margin = new Padding(0, 8, 8, 0) }, _mode, _go, _stop });
             _stop.Enabled = false;
 
-            FlowLayoutPanel fl3 = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(0, 4, 0, 4) };
-            fl3.Controls.Add(_status);
+            FlowLayoutPanel statusRow = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, Padding = new Padding(0, 4, 0, 4) };
+            statusRow.Controls.Add(_status);
 
             Panel box = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14, 6, 14, 10), BackColor = Ui.Bg };
             box.Controls.Add(_detail);
@@ -82,10 +82,10 @@ namespace MelleRex
             // fills the rest.
             box.Controls.Add(_verdict);
 
-            top.Controls.Add(fl1, 0, 0);
-            top.Controls.Add(fl2, 0, 1);
+            top.Controls.Add(driveRow, 0, 0);
+            top.Controls.Add(modeRow, 0, 1);
             top.Controls.Add(_bar, 0, 2);
-            top.Controls.Add(fl3, 0, 3);
+            top.Controls.Add(statusRow, 0, 3);
             top.Controls.Add(box, 0, 4);
             // Docking runs from the last child to the first. Ordering the children as panel, note,
             // header bar puts the bar at the very top and the note under it, and lets the Fill
@@ -295,7 +295,7 @@ namespace MelleRex
                 // Headless end-to-end test: write, verify, then corrupt one file and verify again.
                 var t = new Tester { Dir = args[1], Planned = 100663296L };
                 t.WritePhase(); t.VerifyPhase();
-                string a = "write " + t.Written + " good " + t.Good + " bad " + t.Bad
+                string firstRun = "write " + t.Written + " good " + t.Good + " bad " + t.Bad
                     + " w " + t.WriteMBs.ToString("0") + "MB/s r " + t.ReadMBs.ToString("0") + "MB/s";
                 // Flip two bytes in the first file and re-verify.
                 string firstFile = Directory.GetFiles(args[1], "*.dgt").First();
@@ -311,7 +311,7 @@ namespace MelleRex
                 // same file set without writing again.
                 var t2 = new Tester { Dir = args[1], Planned = t.Planned, Written = t.Written };
                 t2.VerifyPhase();
-                File.WriteAllText(args[2], a + "\r\ncorrupted: good " + t2.Good + " bad " + t2.Bad
+                File.WriteAllText(args[2], firstRun + "\r\ncorrupted: good " + t2.Good + " bad " + t2.Bad
                     + " firstBad " + t2.FirstBad);
                 // Cleanup runs only after the corrupted verify, so the test files stay on disk
                 // through both checks.
