@@ -90,14 +90,13 @@ namespace MideRen
 
         public static Label Note(string text, Color? back = null, Color? fore = null)
         {
-            Label l = new Label
+            return new Label
             {
                 Text = text, Dock = DockStyle.Top, AutoSize = false, Height = 34,
                 BackColor = back ?? Color.FromArgb(255, 244, 222),
                 ForeColor = fore ?? Color.FromArgb(138, 74, 0),
                 TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(18, 0, 0, 0)
             };
-            return l;
         }
 
         public static void Open(string target)
@@ -130,8 +129,7 @@ namespace MideRen
             if (IsAdmin) return false;
             try
             {
-                ProcessStartInfo si = new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = true, Verb = "runas" };
-                Process.Start(si);
+                Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = true, Verb = "runas" });
                 return true;
             }
             catch
