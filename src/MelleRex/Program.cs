@@ -191,7 +191,7 @@ namespace MelleRex
                 BeginInvoke(new Action(delegate()
                 {
                     _status.Text = m;
-                    _bar.Value = (int)(Math.Max(0d, Math.Min(1000d, f * 1000d)));
+                    _bar.Value = (int)Math.Max(0d, Math.Min(1000d, f * 1000d));
                 }));
             };
             // Reset before the worker starts so an earlier Stop does not cancel the new run.
@@ -250,7 +250,7 @@ namespace MelleRex
             }
             // This is the space in use before the test. The capacity estimate adds the offset of
             // the first bad block, because the test data was written into the free space.
-            long usable = (it.Total - it.Free);
+            long usable = it.Total - it.Free;
             if (t.Bad == 0 && t.Error == null)
             {
                 _verdict.Text = full ? "✔ 정상이에요 - 적힌 용량만큼 진짜 저장돼요" : "✔ 쓰고 읽기 정상";
@@ -334,18 +334,18 @@ namespace MelleRex
             f.StartPosition = FormStartPosition.Manual;
             // DrawToBitmap renders the form itself, so an off-screen window still produces a full
             // image.
-            f.Location = new System.Drawing.Point(-4000, -4000); // keep it off-screen
+            f.Location = new Point(-4000, -4000); // keep it off-screen
             f.ShowInTaskbar = false;
             f.Shown += delegate
             {
                 // The 1800 ms delay lets the form finish its first paint before capture.
-                var t = new System.Windows.Forms.Timer { Interval = 1800 };
+                var t = new Timer { Interval = 1800 };
                 t.Tick += delegate
                 {
                     t.Stop();
-                    using (var bmp = new System.Drawing.Bitmap(f.Width, f.Height))
+                    using (var bmp = new Bitmap(f.Width, f.Height))
                     {
-                        f.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, f.Width, f.Height));
+                        f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
                         bmp.Save(png);
                     }
                     Application.Exit();
