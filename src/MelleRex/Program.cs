@@ -293,7 +293,7 @@ namespace MelleRex
             if (args.Length >= 3 && args[0] == "--selftest")
             {
                 // Headless end-to-end test: write, verify, then corrupt one file and verify again.
-                var t = new Tester { Dir = args[1], Planned = 100663296L };
+                var t = new Tester { Dir = args[1], Planned = 96L * 1024 * 1024 };
                 t.WritePhase(); t.VerifyPhase();
                 string firstRun = "write " + t.Written + " good " + t.Good + " bad " + t.Bad
                     + " w " + t.WriteMBs.ToString("0") + "MB/s r " + t.ReadMBs.ToString("0") + "MB/s";
